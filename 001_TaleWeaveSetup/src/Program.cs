@@ -8,10 +8,8 @@ using System.Windows.Forms;
 
 namespace TaleWeaveSetup
 {
-    internal static class Program
+    internal static partial class Program
     {
-        private const string BundleHash = "D5EA1991025D275E03C2BAE270BB19A7A6D7A601F222D304EFA422A8692A1FB7";
-
         [STAThread]
         private static void Main(string[] args)
         {
