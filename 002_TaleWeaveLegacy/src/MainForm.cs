@@ -134,8 +134,8 @@ namespace TaleWeaveLegacy {
                     }
                     var stream = await response.Content.ReadAsStreamAsync();
                     // Disposing the stream on cancel unblocks a pending ReadAsync, which would
-                    // otherwise not observe the token; the resulting exception is reported as
-                    // chat-done or chat-error depending on its type.
+                    // otherwise not observe the token; whatever exception that read then throws is
+                    // reported as chat-done, since the request was cancelled.
                     using (CancellationTokenRegistration reg = task.cancel.Token.Register(delegate { try { stream.Dispose(); } catch { } }))
                     using (stream) {
                         long total = 0; long readTotal = 0; char[] buffer = new char[4096]; var line = new StringBuilder();
@@ -163,7 +163,7 @@ namespace TaleWeaveLegacy {
                     }
                 }
                 Post(new { type = "chat-done", requestId = id });
-            } catch (OperationCanceledException) {
+            } catch (Exception ex) when (ex is OperationCanceledException || task.cancel.IsCancellationRequested) {
                 Post(new { type = "chat-done", requestId = id });
             } catch (Exception ex) {
                 Post(new { type = "chat-error", requestId = id, message = SafeError(ex) });
