@@ -82,7 +82,7 @@ namespace TaleWeaveLegacy {
                 }
                 if (type != "chat-start") return;
                 // Streaming runs off the UI thread; Post marshals each message back with
-                // BeginInvoke.
+                // Invoke, which keeps the deltas in order where BeginInvoke may not (Mono).
                 await Task.Run(() => StreamChat(root, requestId));
             } catch (Exception ex) {
                 Post(new { type = "chat-error", requestId, message = SafeError(ex) });
@@ -235,7 +235,7 @@ namespace TaleWeaveLegacy {
             // Calls after close or before WebView2 is ready are dropped; the check is repeated
             // inside the UI callback because the form may close in between.
             if (IsDisposed || web.CoreWebView2 == null) return; string message = json.Serialize(payload);
-            if (InvokeRequired) BeginInvoke(new Action(delegate { if (web.CoreWebView2 != null) web.CoreWebView2.PostWebMessageAsJson(message); }));
+            if (InvokeRequired) Invoke(new Action(delegate { if (web.CoreWebView2 != null) web.CoreWebView2.PostWebMessageAsJson(message); }));
             else web.CoreWebView2.PostWebMessageAsJson(message);
         }
         string ErrorMessage(int status, string raw) {
