@@ -23,6 +23,8 @@ namespace Microsoft.Web.WebView2.WinForms {
     }
 }
 
+// NewWindowRequested and PermissionRequested come only from a real page.
+#pragma warning disable CS0067
 namespace Microsoft.Web.WebView2.Core {
     public enum CoreWebView2PermissionState { Default, Allow, Deny }
     public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
