@@ -81,15 +81,15 @@ public class AppTests : ProgramTest {
         int port = StartChatServer(); var app = StartMono(AppExe);
         string endpoint = $"http://127.0.0.1:{port}/api/chat";
         var user = new { role = "user", content = "x" };
-        var cases = new (object Request, string Error)[] {
-            (ChatStart("e1", "ollama", "http://story.example/api/chat", "x"), "外部接続先にはHTTPSが必要です"),
-            (ChatStart("e2", "ollama", $"http://writer:secret@127.0.0.1:{port}/api/chat", "x"), "URLに認証情報を含めないでください"),
-            (ChatStart("e3", "ollama", endpoint, "x", messages: Enumerable.Repeat<object>(user, 103).ToArray()), "会話履歴が不正です"),
-            (ChatStart("e4", "ollama", endpoint, "x", messages: new object[] { new { role = "tool", content = "x" }, user }), "roleが不正です"),
+        var cases = new (string Endpoint, object[]? Messages, string Error)[] {
+            ("http://story.example/api/chat", null, "外部接続先にはHTTPSが必要です"),
+            ($"http://writer:secret@127.0.0.1:{port}/api/chat", null, "URLに認証情報を含めないでください"),
+            (endpoint, Enumerable.Repeat<object>(user, 103).ToArray(), "会話履歴が不正です"),
+            (endpoint, new object[] { new { role = "tool", content = "x" }, user }, "roleが不正です"),
         };
-        foreach (var (request, error) in cases) {
-            app.Send(request);
-            var refused = app.Next(JsonSerializer.SerializeToElement(request).GetProperty("requestId").GetString()!);
+        foreach (var (target, messages, error) in cases) {
+            app.Send(ChatStart(error, "ollama", target, "x", messages: messages));
+            var refused = app.Next(error);
             Assert.Equal("chat-error", Type(refused));
             Assert.Equal(error, Message(refused));
         }
