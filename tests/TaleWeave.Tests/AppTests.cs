@@ -5,7 +5,6 @@ namespace TaleWeave.Tests;
 
 /// <summary>TaleWeave.exe driven through the WebView2 stand-in, against the chat stand-in on a loopback port.</summary>
 public class AppTests : ProgramTest {
-    static string Type(JsonElement m) => m.GetProperty("type").GetString()!;
     static string Message(JsonElement m) => m.GetProperty("message").GetString()!;
 
     [Fact]

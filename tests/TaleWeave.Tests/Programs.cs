@@ -48,11 +48,15 @@ public abstract class ProgramTest : IDisposable {
         return port;
     }
 
-    /// <summary>Ends every process this test started, with their children, by their ids.</summary>
+    /// <summary>Ends a process this test started, with its children, by their ids.</summary>
+    protected static void End(Process process) { try { process.Kill(true); } catch (InvalidOperationException) { } process.WaitForExit(10000); }
+
     public void Dispose() {
-        foreach (var process in started) { try { process.Kill(true); } catch (InvalidOperationException) { } process.WaitForExit(10000); }
+        foreach (var process in started) End(process);
         Directory.Delete(Home, true);
     }
+
+    protected static string Type(JsonElement message) => message.GetProperty("type").GetString()!;
 
     protected static object ChatStart(string requestId, string provider, string endpoint, string text, int maxTokens = 200, object[]? messages = null) =>
         new { type = "chat-start", requestId, provider, endpoint, model = "story", maxTokens, temperature = 0.7,

@@ -11,20 +11,18 @@ public class SetupTests : ProgramTest {
     /// <summary>The TaleWeave.exe that the setup started, once it answers on the standard input and output it inherited.</summary>
     static string StartedApp(Page setup) {
         setup.Send(new { type = "get-config", requestId = "installed" });
-        Assert.Equal("config-result", setup.Next("installed").GetProperty("type").GetString());
+        Assert.Equal("config-result", Type(setup.Next("installed")));
         Assert.False(setup.Process.HasExited, "the setup ended before its message box");
         int pid = setup.Process.Id;
         string child = File.ReadAllText($"/proc/{pid}/task/{pid}/children").Trim();
         return File.ReadAllText($"/proc/{child}/cmdline").Split('\0')[1];
     }
 
-    void Finish(Page setup) { setup.Process.Kill(true); setup.Process.WaitForExit(); }
-
     [Fact]
     public void Install_StartsTheApp_AndRunningAgainReusesItsFolder() {
         var first = StartMono(SetupExe);
         Assert.Equal(Path.Combine(Programs, Folder, "TaleWeave.exe"), StartedApp(first));
-        Finish(first);
+        End(first.Process);
         var again = StartMono(SetupExe);
         Assert.Equal(Path.Combine(Programs, Folder, "TaleWeave.exe"), StartedApp(again));
         Assert.Equal(new[] { Folder }, Directory.GetDirectories(Programs).Select(Path.GetFileName));
@@ -34,7 +32,7 @@ public class SetupTests : ProgramTest {
     public void ChangedFile_IsRepairedIntoANewFolder() {
         var first = StartMono(SetupExe);
         StartedApp(first);
-        Finish(first);
+        End(first.Process);
         File.AppendAllText(Path.Combine(Programs, Folder, "www", "index.html"), "<!-- changed -->");
         string repaired = StartedApp(StartMono(SetupExe));
         Assert.StartsWith(Path.Combine(Programs, Folder + "-repair-"), repaired);
