@@ -232,11 +232,11 @@ namespace TaleWeaveLegacy {
             } catch { return new ApiSecret(); }
         }
         void Post(object payload) {
-            // Calls after close or before WebView2 is ready are dropped; the check is repeated
-            // inside the UI callback because the form may close in between.
-            if (IsDisposed || web.CoreWebView2 == null) return; string message = json.Serialize(payload);
+            // Calls after close or before WebView2 is ready are dropped; the control's CoreWebView2
+            // may be read on the UI thread only, so it is checked there.
+            if (IsDisposed) return; string message = json.Serialize(payload);
             if (InvokeRequired) Invoke(new Action(delegate { if (web.CoreWebView2 != null) web.CoreWebView2.PostWebMessageAsJson(message); }));
-            else web.CoreWebView2.PostWebMessageAsJson(message);
+            else if (web.CoreWebView2 != null) web.CoreWebView2.PostWebMessageAsJson(message);
         }
         string ErrorMessage(int status, string raw) {
             try {

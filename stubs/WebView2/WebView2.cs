@@ -15,9 +15,11 @@ using Microsoft.Web.WebView2.Core;
 
 namespace Microsoft.Web.WebView2.WinForms {
     public class WebView2 : Control {
-        public CoreWebView2 CoreWebView2 { get; private set; }
+        CoreWebView2 core;
+        // As with the real control, the property may be read on the UI thread only.
+        public CoreWebView2 CoreWebView2 { get { if (InvokeRequired) throw new InvalidOperationException("CoreWebView2 can only be accessed from the UI thread."); return core; } }
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment) {
-            if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(this);
+            if (core == null) core = new CoreWebView2(this);
             return Task.CompletedTask;
         }
     }
