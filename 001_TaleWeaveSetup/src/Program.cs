@@ -30,9 +30,10 @@ namespace TaleWeaveSetup
                     try
                     {
                         Extract(data, verify);
-                        // A file mismatch exits with code 2. Failures from the hash check or from
-                        // extraction go to the catch block and show a message box instead.
-                        if (!Verify(verify, data)) Environment.Exit(2);
+                        // A file mismatch ends with exit code 2 once the folder is removed. Failures
+                        // from the hash check or from extraction go to the catch block and show a
+                        // message box instead.
+                        if (!Verify(verify, data)) Environment.ExitCode = 2;
                     }
                     finally
                     {
