@@ -53,16 +53,24 @@ namespace TaleWeaveSetup
                     // Staging goes under the same parent as the final folder, so Directory.Move
                     // stays on one volume.
                     string stage = Path.Combine(programs, ".install-" + Guid.NewGuid().ToString("N"));
-                    Extract(data, stage);
-                    if (!Verify(stage, data)) throw new InvalidDataException("展開したファイルの整合性を確認できませんでした。");
-                    if (Directory.Exists(final))
+                    try
                     {
-                        // Directory.Move fails if the destination exists. A folder that failed
-                        // verification is left in place, and a timestamped sibling is used
-                        // instead.
-                        final = Path.Combine(programs, "1.0.0-" + BundleHash.Substring(0, 8).ToLowerInvariant() + "-repair-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
+                        Extract(data, stage);
+                        if (!Verify(stage, data)) throw new InvalidDataException("展開したファイルの整合性を確認できませんでした。");
+                        if (Directory.Exists(final))
+                        {
+                            // Directory.Move fails if the destination exists. A folder that failed
+                            // verification is left in place, and a timestamped sibling is used
+                            // instead.
+                            final = Path.Combine(programs, "1.0.0-" + BundleHash.Substring(0, 8).ToLowerInvariant() + "-repair-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
+                        }
+                        Directory.Move(stage, final);
                     }
-                    Directory.Move(stage, final);
+                    finally
+                    {
+                        // Once moved, the staging folder is gone; after a failure it is removed.
+                        if (Directory.Exists(stage)) Directory.Delete(stage, true);
+                    }
                 }
                 string exe = Path.Combine(final, "TaleWeave.exe");
                 CreateShortcut(exe);
