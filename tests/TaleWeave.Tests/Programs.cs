@@ -18,9 +18,9 @@ public abstract class ProgramTest : IDisposable {
     const string Configuration = "Release";
 #endif
     static readonly string Root = FindRoot(AppContext.BaseDirectory);
-    protected static readonly string AppExe = Path.Combine(Root, "002_TaleWeaveLegacy", "bin", Configuration, "net48", "TaleWeave.exe");
-    protected static readonly string SetupExe = Path.Combine(Root, "001_TaleWeaveSetup", "bin", Configuration, "net48", "TaleWeaveSetup.exe");
-    protected static readonly string BundleZip = Path.Combine(Root, "001_TaleWeaveSetup", "obj", Configuration, "net48", "TaleWeaveBundle.zip");
+    protected static readonly string AppExe = Path.Combine(Root, "TaleWeaveLegacy", "bin", Configuration, "net48", "TaleWeave.exe");
+    protected static readonly string SetupExe = Path.Combine(Root, "TaleWeaveSetup", "bin", Configuration, "net48", "TaleWeaveSetup.exe");
+    protected static readonly string BundleZip = Path.Combine(Root, "TaleWeaveSetup", "obj", Configuration, "net48", "TaleWeaveBundle.zip");
     protected static readonly string ChatServerDll = Path.Combine(Root, "stubs", "ChatServer", "bin", Configuration, "net10.0", "ChatServer.dll");
     protected readonly string Home = Directory.CreateTempSubdirectory("taleweave-").FullName;
     protected string Data => Path.Combine(Home, "data");
