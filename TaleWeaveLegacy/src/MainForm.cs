@@ -193,7 +193,7 @@ namespace TaleWeaveLegacy {
             // total counts delta characters across the whole reply; crossing 100,000 aborts the
             // stream after earlier deltas were already posted.
             total += delta.Length; if (total > 100000) throw new InvalidDataException("応答が上限を超えました");
-            Post(new { type = "chat-delta", requestId = id, delta = delta });
+            Post(new { type = "chat-delta", requestId = id, delta });
         }
         static async Task<string> ReadErrorLimited(HttpContent content, int max) {
             using (var stream = await content.ReadAsStreamAsync()) {
